@@ -589,9 +589,7 @@ namespace MomentumControl
                     }
                 }
 
-                momentumClient.ConnectClient();
-                bool result = momentumClient.RefreshMomentum(dOuts, aOuts, ref dIns, ref aIns);
-                momentumClient.DisconnectClient();
+                bool result = RefreshMomentum(dOuts, aOuts, ref dIns, ref aIns);
                 if (result)
                 {
                     for (i = 0; i < 8; i++)
@@ -695,6 +693,17 @@ namespace MomentumControl
 		{
 			if (OnNotify != null) 
 				OnNotify(this, e);
+		}
+
+		/// <summary>
+		/// Exchanges the control panel's IO with the module; returns whether an error occurred.
+		/// </summary>
+		protected virtual bool RefreshMomentum(bool[] DigitalOutputs, ushort[] AnalogOutputs, ref bool[] DigitalInputs, ref ushort[] AnalogInputs)
+		{
+			momentumClient.ConnectClient();
+			bool result = momentumClient.RefreshMomentum(DigitalOutputs, AnalogOutputs, ref DigitalInputs, ref AnalogInputs);
+			momentumClient.DisconnectClient();
+			return result;
 		}
 
 		#endregion

@@ -188,25 +188,25 @@ namespace MomentumControl
             try
             {
                 
-                pbModel.Load("Images\\jerab.gif");
+                pbModel.Load("Images/jerab.gif");
 
-                FImageResources[(int)FImageResource.Kocka] = Image.FromFile("Images\\Kocka.gif");
+                FImageResources[(int)FImageResource.Kocka] = Image.FromFile("Images/Kocka.gif");
 
-                FImageResources[(int)FImageResource.CommRed] = Image.FromFile("Images\\comm_red.jpg");
-                FImageResources[(int)FImageResource.CommGreen] = Image.FromFile("Images\\comm_green.jpg");
-                FImageResources[(int)FImageResource.Magnet] = Image.FromFile("Images\\magnet.gif");
-                FImageResources[(int)FImageResource.Lano] = Image.FromFile("Images\\lano.jpg");
+                FImageResources[(int)FImageResource.CommRed] = Image.FromFile("Images/comm_red.jpg");
+                FImageResources[(int)FImageResource.CommGreen] = Image.FromFile("Images/comm_green.jpg");
+                FImageResources[(int)FImageResource.Magnet] = Image.FromFile("Images/magnet.gif");
+                FImageResources[(int)FImageResource.Lano] = Image.FromFile("Images/lano.jpg");
 
-                FImageResources[(int)FImageResource.Dolu] = Image.FromFile("Images\\dolu.jpg");
-                FImageResources[(int)FImageResource.Dolu_down] = Image.FromFile("Images\\dolu_down.jpg");
-                FImageResources[(int)FImageResource.Nahoru] = Image.FromFile("Images\\nahoru.jpg");
-                FImageResources[(int)FImageResource.Nahoru_down] = Image.FromFile("Images\\nahoru_down.jpg");
-                FImageResources[(int)FImageResource.Vlevo] = Image.FromFile("Images\\vlevo.jpg");
-                FImageResources[(int)FImageResource.Vlevo_down] = Image.FromFile("Images\\vlevo_down.jpg");
-                FImageResources[(int)FImageResource.Vpravo] = Image.FromFile("Images\\vpravo.jpg");
-                FImageResources[(int)FImageResource.Vpravo_down] = Image.FromFile("Images\\vpravo_down.jpg");
-                FImageResources[(int)FImageResource.Stred] = Image.FromFile("Images\\stred.jpg");
-                FImageResources[(int)FImageResource.Stred_on] = Image.FromFile("Images\\stred_on.jpg");
+                FImageResources[(int)FImageResource.Dolu] = Image.FromFile("Images/dolu.jpg");
+                FImageResources[(int)FImageResource.Dolu_down] = Image.FromFile("Images/dolu_down.jpg");
+                FImageResources[(int)FImageResource.Nahoru] = Image.FromFile("Images/nahoru.jpg");
+                FImageResources[(int)FImageResource.Nahoru_down] = Image.FromFile("Images/nahoru_down.jpg");
+                FImageResources[(int)FImageResource.Vlevo] = Image.FromFile("Images/vlevo.jpg");
+                FImageResources[(int)FImageResource.Vlevo_down] = Image.FromFile("Images/vlevo_down.jpg");
+                FImageResources[(int)FImageResource.Vpravo] = Image.FromFile("Images/vpravo.jpg");
+                FImageResources[(int)FImageResource.Vpravo_down] = Image.FromFile("Images/vpravo_down.jpg");
+                FImageResources[(int)FImageResource.Stred] = Image.FromFile("Images/stred.jpg");
+                FImageResources[(int)FImageResource.Stred_on] = Image.FromFile("Images/stred_on.jpg");
             
             }
             catch
