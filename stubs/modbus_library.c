@@ -28,6 +28,7 @@ enum {
 
 typedef struct {
     modbus_t *ctx;
+    pthread_mutex_t lock;
     bool connected;
     int error;
 } Client;
@@ -105,13 +106,23 @@ static int client_result(Client *c, int rc)
     }
 }
 
-/* Every request needs a live connection; returns false and records the error otherwise. */
-static bool client_ready(Client *c)
+/* A handle is used from several threads at once (a window's loop and its buttons, the web
+ * server's handlers), so every call holds the handle's lock. A request needs a connection. */
+static bool request_begin(Client *c)
 {
+    pthread_mutex_lock(&c->lock);
     if (c->connected) return true;
     c->error = EC_SENDING_DISCONNECTED;
     return false;
 }
+
+static int request_end(Client *c, int error)
+{
+    pthread_mutex_unlock(&c->lock);
+    return error;
+}
+
+#define REQUEST(c, call) request_end(c, request_begin(c) ? client_result(c, call) : c->error)
 
 Client *NewClient(const char *ip, uint16_t port)
 {
@@ -119,6 +130,7 @@ Client *NewClient(const char *ip, uint16_t port)
     if (ip == NULL || inet_pton(AF_INET, ip, &address) != 1) return NULL;
     Client *c = calloc(1, sizeof(Client));
     c->ctx = modbus_new_tcp(ip, port);
+    pthread_mutex_init(&c->lock, NULL);
     return c;
 }
 
@@ -126,95 +138,97 @@ int LastClientError(Client *c) { return c ? c->error : EC_NEW_PARAMETERS; }
 
 int ConnectClient(Client *c)
 {
-    if (c->connected) return c->error = EC_CONNECT_CONNECTED;
-    if (modbus_connect(c->ctx) != 0) return c->error = EC_CONNECT_PROBLEM;
-    c->connected = true;
-    return c->error = NO_ERRORS;
+    pthread_mutex_lock(&c->lock);
+    if (c->connected)
+        c->error = EC_CONNECT_CONNECTED;
+    else if (modbus_connect(c->ctx) != 0)
+        c->error = EC_CONNECT_PROBLEM;
+    else {
+        c->connected = true;
+        c->error = NO_ERRORS;
+    }
+    return request_end(c, c->error);
 }
 
 int DisconnectClient(Client *c)
 {
-    if (!c->connected) return c->error = EC_DISCONNECT_DISCONNECTED;
-    modbus_close(c->ctx);
-    c->connected = false;
-    return c->error = NO_ERRORS;
+    pthread_mutex_lock(&c->lock);
+    if (!c->connected)
+        c->error = EC_DISCONNECT_DISCONNECTED;
+    else {
+        modbus_close(c->ctx);
+        c->connected = false;
+        c->error = NO_ERRORS;
+    }
+    return request_end(c, c->error);
 }
 
 int DestroyClient(Client *c)
 {
     if (c->connected) modbus_close(c->ctx);
     modbus_free(c->ctx);
+    pthread_mutex_destroy(&c->lock);
     free(c);
     return NO_ERRORS;
 }
 
 int WriteCoil(Client *c, uint16_t number, int stateon)
 {
-    if (!client_ready(c)) return c->error;
-    return client_result(c, modbus_write_bit(c->ctx, number - 1, stateon ? 1 : 0));
+    return REQUEST(c, modbus_write_bit(c->ctx, number - 1, stateon ? 1 : 0));
 }
 
 int ReadCoil(Client *c, uint16_t number, bool *stateon)
 {
     uint8_t bit = 0;
-    if (!client_ready(c)) return c->error;
-    int rc = modbus_read_bits(c->ctx, number - 1, 1, &bit);
+    int error = REQUEST(c, modbus_read_bits(c->ctx, number - 1, 1, &bit));
     *stateon = bit != 0;
-    return client_result(c, rc);
+    return error;
 }
 
 int WriteHoldingRegister(Client *c, uint16_t number, uint16_t value)
 {
-    if (!client_ready(c)) return c->error;
-    return client_result(c, modbus_write_register(c->ctx, number - 1, value));
+    return REQUEST(c, modbus_write_register(c->ctx, number - 1, value));
 }
 
 int ReadHoldingRegister(Client *c, uint16_t number, uint16_t *value)
 {
-    if (!client_ready(c)) return c->error;
-    return client_result(c, modbus_read_registers(c->ctx, number - 1, 1, value));
+    return REQUEST(c, modbus_read_registers(c->ctx, number - 1, 1, value));
 }
 
 /* A bool buffer of the caller holds one byte per item, as libmodbus writes bits. */
 int ReadCoils(Client *c, uint16_t from, uint16_t count, uint8_t **stateons)
 {
-    if (!client_ready(c)) return c->error;
-    return client_result(c, modbus_read_bits(c->ctx, from - 1, count, *stateons));
+    return REQUEST(c, modbus_read_bits(c->ctx, from - 1, count, *stateons));
 }
 
 int ReadDiscreteInputs(Client *c, uint16_t from, uint16_t count, uint8_t **stateons)
 {
-    if (!client_ready(c)) return c->error;
-    return client_result(c, modbus_read_input_bits(c->ctx, from - 1, count, *stateons));
+    return REQUEST(c, modbus_read_input_bits(c->ctx, from - 1, count, *stateons));
 }
 
 int ReadHoldingRegisters(Client *c, uint16_t from, uint16_t count, uint16_t **values)
 {
-    if (!client_ready(c)) return c->error;
-    return client_result(c, modbus_read_registers(c->ctx, from - 1, count, *values));
+    return REQUEST(c, modbus_read_registers(c->ctx, from - 1, count, *values));
 }
 
 int ReadInputRegisters(Client *c, uint16_t from, uint16_t count, uint16_t **values)
 {
-    if (!client_ready(c)) return c->error;
-    return client_result(c, modbus_read_input_registers(c->ctx, from - 1, count, *values));
+    return REQUEST(c, modbus_read_input_registers(c->ctx, from - 1, count, *values));
 }
 
 /* A marshalled bool[] arrives with four bytes per item. */
 int WriteCoils(Client *c, uint16_t from, uint16_t count, const int32_t *stateons)
 {
-    if (!client_ready(c)) return c->error;
     uint8_t *bits = malloc(count ? count : 1);
     for (int i = 0; i < count; i++) bits[i] = stateons[i] != 0;
-    int rc = modbus_write_bits(c->ctx, from - 1, count, bits);
+    int error = REQUEST(c, modbus_write_bits(c->ctx, from - 1, count, bits));
     free(bits);
-    return client_result(c, rc);
+    return error;
 }
 
 int WriteHoldingRegisters(Client *c, uint16_t from, uint16_t count, const uint16_t *values)
 {
-    if (!client_ready(c)) return c->error;
-    return client_result(c, modbus_write_registers(c->ctx, from - 1, count, values));
+    return REQUEST(c, modbus_write_registers(c->ctx, from - 1, count, values));
 }
 
 /* ---------------------------------------------------------------- server */

@@ -68,6 +68,9 @@ namespace Tests
             Control<Button>("btnDisconnect").PerformClick();
             Assert.Same(Resource(CommRed), indicator.Image);
             Assert.True(Gui.Pump(() => !Loop.IsAlive));
+            var client = (ModbusClient)Gui.Get(form, "FClient");
+            client.DisconnectClient();
+            Assert.Equal((ushort)Modbus.Chyby.EC_DISCONNECT_DISCONNECTED, Modbus.LastClientError((IntPtr)Gui.Get(client, "FHandle")));
         }
 
         [Fact]
@@ -85,18 +88,19 @@ namespace Tests
         [Fact]
         public void MagnetSensorStopsWindingOnly()
         {
-            module.ShutdownServer();
             form.Show();
-            // With no module the last known inputs stay, so the sensor stays set.
+            Control<Button>("btnConnect").PerformClick();
+            Assert.True(Gui.Pump(() => Control<PictureBox>("pbCommunication").Image == Resource(CommGreen)));
+            // Once the module is gone the last known inputs stay, so the sensor stays set.
+            module.ShutdownServer();
+            Assert.True(Gui.Pump(() => (bool)Gui.Get(form, "FCommunicationError")));
             form.Io.MagnetCidlo = true;
             var nahoru = Control<PictureBox>("pbNahoru");
-            var dolu = Control<PictureBox>("pbDolu");
             Gui.Press(nahoru);
-            Control<Button>("btnConnect").PerformClick();
             Assert.True(Gui.Pump(() => form.Io.LanoSpeed == 0));
 
             Gui.Release(nahoru);
-            Gui.Press(dolu);
+            Gui.Press(Control<PictureBox>("pbDolu"));
             Gui.Pump(() => false, 200);
             Assert.Equal((ushort)2204, form.Io.LanoSpeed);
             Control<Button>("btnDisconnect").PerformClick();
@@ -154,7 +158,7 @@ namespace Tests
             form.Show();
             Gui.Call(Gui.Get(form, "FWebServer"), "set_WebFolder", Path.GetFullPath("Web"));
             Control<Button>("btnHTTPstart").PerformClick();
-            Assert.True(Gui.Pump(() => Gui.Listening(80)));
+            Assert.True(Gui.Pump(Gui.WebServerAnswers));
             form.Io.Cidlo2 = true;
             form.Io.Pozice = 260;
 
@@ -179,7 +183,7 @@ namespace Tests
             form.Show();
             Control<Button>("btnConnect").PerformClick();
             Control<Button>("btnHTTPstart").PerformClick();
-            Assert.True(Gui.Pump(() => Gui.Listening(80)));
+            Assert.True(Gui.Pump(Gui.WebServerAnswers));
 
             form.Close();
 

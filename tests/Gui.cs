@@ -61,6 +61,16 @@ namespace Tests
             catch (SocketException) { return false; }
         }
 
+        /// <summary>
+        /// Whether the web server answers. A request that it can serve, since a bare connection
+        /// makes it log a failed answer, which can clash with another handler's log entry.
+        /// </summary>
+        public static bool WebServerAnswers()
+        {
+            try { return Http("GET", "/").Length > 0; }
+            catch (SocketException) { return false; }
+        }
+
         /// <summary>One request to the web server on port 80; the answer up to the closed connection.</summary>
         public static string Http(string method, string url, string body = "")
         {

@@ -172,7 +172,7 @@ namespace Tests
             // The server looks for Web beside the program, which here is the test host.
             Gui.Call(Gui.Get(form, "FWebServer"), "set_WebFolder", Path.GetFullPath("Web"));
             Control<Button>("btnHTTPstart").PerformClick();
-            Assert.True(Gui.Pump(() => Gui.Listening(80)));
+            Assert.True(Gui.Pump(Gui.WebServerAnswers));
 
             string page = Gui.Http("GET", "/controlpanel.htm");
             Assert.StartsWith("HTTP/1.1 200 Ok", page);
@@ -200,7 +200,7 @@ namespace Tests
             form.Show();
             Control<Button>("btnConnect").PerformClick();
             Control<Button>("btnHTTPstart").PerformClick();
-            Assert.True(Gui.Pump(() => Gui.Listening(80)));
+            Assert.True(Gui.Pump(Gui.WebServerAnswers));
 
             form.Close();
 
