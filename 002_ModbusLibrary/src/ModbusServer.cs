@@ -49,7 +49,8 @@ namespace ModbusLibrary
             // EventInvalidCreation is true; other codes always reach them.
             if ((FErrorEventInvalid) || (ev.ErrorCode != 100))
             {
-                if (OnError != null) OnError(this, e);
+                EventHandler handler = OnError;
+                if (handler != null) handler(this, e);
             }
         }
         #endregion
@@ -157,8 +158,8 @@ namespace ModbusLibrary
 
             if (error != 0)
             {
-                // On a failed start the handle is dropped without DestroyServer being called, so
-                // the native object stays allocated.
+                // On a failed start the native object is destroyed and the handle dropped.
+                if (FHandle != IntPtr.Zero) DllDestroyServer(FHandle);
                 FHandle = IntPtr.Zero;
                 DoOnError(new ErrorEventArgs(error,Modbus.GetErrorMessage(error)));
             }
@@ -315,29 +316,34 @@ namespace ModbusLibrary
                     bool* coils = (bool*)Marshal.AllocHGlobal(nCoils).ToPointer();
                     ushort* holdingregisters = (ushort*)Marshal.AllocHGlobal(2*nHoldingRegisters).ToPointer();
                     bool* discreteinputs = (bool*)Marshal.AllocHGlobal(nDiscreteInputs).ToPointer();
-                    // DiscreteInputs is read for exactly nDiscreteInputs items; a null or shorter
-                    // array throws here and is reported with code 0.
-                    for (i = 0; i < nDiscreteInputs; i++)
+                    try
                     {
-                        *(discreteinputs + i) = Convert.ToBoolean(DiscreteInputs.GetValue(i));
+                        // DiscreteInputs is read for exactly nDiscreteInputs items; a null or shorter
+                        // array throws here and is reported with code 0.
+                        for (i = 0; i < nDiscreteInputs; i++)
+                        {
+                            *(discreteinputs + i) = Convert.ToBoolean(DiscreteInputs.GetValue(i));
+                        }
+                        // The native call receives the addresses of the coils and holding-register
+                        // pointers, so it may replace them; the copy-back loops and the frees below
+                        // use whatever pointers it leaves there.
+                        DllChangeData(FHandle, discreteinputs, InputRegisters, &coils, &holdingregisters);
+                        for (i = 0; i < nCoils; i++)
+                        {
+                            Coils.SetValue(Convert.ToBoolean(*(coils + i)), i);
+                        }
+                        for (i = 0; i < nHoldingRegisters; i++)
+                        {
+                            HoldingRegisters.SetValue(*(holdingregisters + i), i);
+                        }
                     }
-                    // The native call receives the addresses of the coils and holding-register
-                    // pointers, so it may replace them; the copy-back loops and the frees below
-                    // use whatever pointers it leaves there.
-                    DllChangeData(FHandle, discreteinputs, InputRegisters, &coils, &holdingregisters);
-                    for (i = 0; i < nCoils; i++)
+                    finally
                     {
-                        Coils.SetValue(Convert.ToBoolean(*(coils + i)), i);
+                        // The frees run also when anything above throws.
+                        Marshal.FreeHGlobal((IntPtr)discreteinputs);
+                        Marshal.FreeHGlobal((IntPtr)coils);
+                        Marshal.FreeHGlobal((IntPtr)holdingregisters);
                     }
-                    for (i = 0; i < nHoldingRegisters; i++)
-                    {
-                        HoldingRegisters.SetValue(*(holdingregisters + i), i);
-                    }
-                    // These frees are skipped when anything above throws, because they sit inside
-                    // the try and not in a finally.
-                    Marshal.FreeHGlobal((IntPtr)discreteinputs);
-                    Marshal.FreeHGlobal((IntPtr)coils);
-                    Marshal.FreeHGlobal((IntPtr)holdingregisters);
                     // The error code is read after the copy-back, so the arrays hold the returned
                     // values even when an error is then reported.
                     error = Modbus.LastServerError(FHandle);
