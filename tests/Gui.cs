@@ -71,16 +71,25 @@ namespace Tests
             catch (SocketException) { return false; }
         }
 
-        /// <summary>One request to the web server on port 80; the answer up to the closed connection.</summary>
-        public static string Http(string method, string url, string body = "")
+        /// <summary>
+        /// One request to the web server on port 80; the answer up to the closed connection. With
+        /// bodyLater the body is sent a moment after the headers.
+        /// </summary>
+        public static string Http(string method, string url, string body = "", bool bodyLater = false)
         {
             using (var client = new TcpClient("127.0.0.1", 80))
             {
                 var stream = client.GetStream();
                 string request = method + " " + url + " HTTP/1.1\r\nHost: localhost\r\n" +
-                    (body.Length > 0 ? "Content-Length: " + body.Length + "\r\n" : "") + "\r\n" + body;
-                byte[] bytes = Encoding.ASCII.GetBytes(request);
+                    (body.Length > 0 ? "Content-Length: " + body.Length + "\r\n" : "") + "\r\n";
+                byte[] bytes = Encoding.ASCII.GetBytes(bodyLater ? request : request + body);
                 stream.Write(bytes, 0, bytes.Length);
+                if (bodyLater)
+                {
+                    Thread.Sleep(100);
+                    bytes = Encoding.ASCII.GetBytes(body);
+                    stream.Write(bytes, 0, bytes.Length);
+                }
                 return new StreamReader(stream, Encoding.ASCII).ReadToEnd();
             }
         }

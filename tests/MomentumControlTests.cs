@@ -84,9 +84,14 @@ namespace Tests
             var indicator = Control<PictureBox>("pbCommunication");
             form.Show();
             Control<Button>("btnConnect").PerformClick();
-            Gui.Press(Control<PictureBox>("pbVlevo"));
+            Thread loop = Loop;
+            // A second Start while the loop runs starts no second loop.
+            Control<Button>("btnConnect").PerformClick();
+            Assert.Same(loop, Loop);
+            // The rope runs down at 20 mm/s, 0.2 mm a cycle.
+            Gui.Press(Control<PictureBox>("pbDolu"));
 
-            Assert.True(Gui.Pump(() => indicator.Image == Resource(CommGreen) && (int)Io("Lano") > 0));
+            Assert.True(Gui.Pump(() => indicator.Image == Resource(CommGreen) && (double)Io("Lano") > 0));
             Assert.True(Gui.Pump(() => Control<Label>("lbl").Text != "0"));
             Assert.True(ushort.Parse(Control<Label>("label4").Text) >= 10);
             // Analog input 1 reads back 255 from the module: 255 * 0.01525 mm.
@@ -116,7 +121,8 @@ namespace Tests
             Gui.Press(vpravo);
             Assert.Equal((ushort)1289, Io("PosuvSpeed"));
             Assert.Equal(true, Io("PosuvSmer"));
-            Assert.Equal((ushort)19267, Io("LanoSpeed"));
+            // The rope is synchronised with the trolley: the same 20 mm/s.
+            Assert.Equal((ushort)966, Io("LanoSpeed"));
             Assert.Equal("1289", Control<Label>("label1").Text);
             Assert.Same(Resource(Vpravo_down), vpravo.Image);
             Gui.Release(vpravo);
@@ -179,11 +185,18 @@ namespace Tests
             Assert.Contains("AI1: 255<br>", page);
             Assert.DoesNotContain("checked", page);
 
-            page = Gui.Http("POST", "/controlpanel.htm", "DO1=1&DO3=1&AO1=1001&AO2=0&AO3=0&AO4=0");
+            // The body comes after the headers, in a later segment.
+            page = Gui.Http("POST", "/controlpanel.htm", "DO1=1&DO3=1&AO1=1001&AO2=0&AO3=0&AO4=0", true);
             Assert.Contains("AI6: 5<br>", page);
             Assert.Equal(1000, HoldingRegister(9));
 
             Assert.StartsWith("HTTP/1.1 404", Gui.Http("GET", "/missing.htm"));
+            Assert.StartsWith("HTTP/1.1 404", Gui.Http("GET", "/../xunit.runner.json"));
+            // A file that another request is reading is served as well.
+            File.WriteAllText("Web/served.txt", "served");
+            using (File.OpenRead("Web/served.txt"))
+                Assert.EndsWith("\nserved", Gui.Http("GET", "/served.txt"));
+            File.Delete("Web/served.txt");
             Assert.Contains(">controlpanel.htm</a>", Gui.Http("GET", "/"));
 
             ((ModbusServer)Gui.Get(form, "FServer")).ShutdownServer();

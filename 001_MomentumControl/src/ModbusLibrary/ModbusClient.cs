@@ -124,7 +124,8 @@ namespace ModbusLibrary
             FMomentumError = true;
             // Code 100 reaches subscribers only when EventInvalidCreation is true.
             if (!FErrorEventInvalid && (current.ErrorCode == (ushort)Modbus.Chyby.EL_INVALID_CREATION)) return;
-            if (FOnError != null) FOnError(this, e);
+            EventHandler handler = FOnError;
+            if (handler != null) handler(this, e);
         }
         /// <summary>
         /// Variable to store client handle.
@@ -155,14 +156,14 @@ namespace ModbusLibrary
                 FHandle = DllNewClient(IP, Port);
                 FOnError = null;
                 FErrorEventInvalid = false;
-                // The error is read through the newly created handle. A nonzero code discards the
+                // The error is read through the newly created handle. A nonzero code destroys the
                 // handle, so every later call reports code 100 instead of using it.
                 errornumber = Modbus.LastClientError(FHandle);
             }
             catch (Exception e)
             { FHandle = IntPtr.Zero; DoOnError(new ErrorEventArgs(0, e.Message)); }
             if (errornumber != 0)
-            { FHandle = IntPtr.Zero; DoOnError(new ErrorEventArgs(errornumber, Modbus.GetErrorMessage(errornumber))); }
+            { if (FHandle != IntPtr.Zero) DllDestroyClient(FHandle); FHandle = IntPtr.Zero; DoOnError(new ErrorEventArgs(errornumber, Modbus.GetErrorMessage(errornumber))); }
         }
         /// <summary>
         /// Another constructor for ModbusClient class(Default server parameters).
@@ -562,7 +563,7 @@ namespace ModbusLibrary
             FMomentumError = false;
             // check whether the sizes are correct
             if ((DigitalOutputs.Length != 8) || (AnalogOutputs.Length != 4) || (DigitalInputs.Length != 8) || (AnalogInputs.Length != 6))
-                DoOnError(new ErrorEventArgs(0, "RefresMomentum: Wrong sizes of parameters."));
+            { DoOnError(new ErrorEventArgs(0, "RefresMomentum: Wrong sizes of parameters.")); return FMomentumError; }
             // Fill the actors
             for (i = 0; i < 8; i++)
                 if ((bool)DigitalOutputs.GetValue(i)) act |= (ushort)(1 << i);

@@ -72,7 +72,8 @@ namespace ModbusLibrary
             ErrorEventArgs current = (ErrorEventArgs)e;
             // Code 100 reaches subscribers only when EventInvalidCreation is true.
             if (!FErrorEventInvalid && (current.ErrorCode == (ushort)Modbus.Chyby.EL_INVALID_CREATION)) return;
-            if (FOnError != null) FOnError(this, e);
+            EventHandler handler = FOnError;
+            if (handler != null) handler(this, e);
         }
         /// <summary>
         /// Variable to store server handle.
@@ -116,9 +117,9 @@ namespace ModbusLibrary
             }
             catch (Exception e)
             { FHandle = IntPtr.Zero; DoOnError(new ErrorEventArgs(0, e.Message)); }
-            // A nonzero code from either step discards the handle, so later calls report code 100.
+            // A nonzero code from either step destroys the handle, so later calls report code 100.
             if (errornumber != 0)
-            { FHandle = IntPtr.Zero; DoOnError(new ErrorEventArgs(errornumber, Modbus.GetErrorMessage(errornumber))); }
+            { if (FHandle != IntPtr.Zero) DllDestroyServer(FHandle); FHandle = IntPtr.Zero; DoOnError(new ErrorEventArgs(errornumber, Modbus.GetErrorMessage(errornumber))); }
         }
         /// <summary>
         /// Another constructor for ModbusServer class(Default port and maximum clients count).

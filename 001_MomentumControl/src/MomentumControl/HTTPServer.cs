@@ -402,11 +402,12 @@ namespace MomentumControl
 								break;
 						}
 					} while (offset < readLen);
-				} while (stream.DataAvailable);
+				} while (stream.DataAvailable || (parseState == TParseState.BODY && bodyOffset < request.BodySize && readLen > 0));
 
 				if (request.Method == "POST") 
 				{
-					parseState = TParseState.POSTPARM;
+					if (request.BodySize > 0)
+						parseState = TParseState.POSTPARM;
 					request.PostData = new Hashtable();
 				}
 
@@ -519,7 +520,7 @@ namespace MomentumControl
 
 		private void PrepareResponse(ref SHTTPRequest rq, ref SHTTPResponse rp) 
 		{
-			String filePath = FWebFolder + "\\" + rq.URL.Replace("/","\\");
+			String filePath = Path.GetFullPath(FWebFolder + "\\" + rq.URL.Replace("/","\\"));
 
 			String controlPanelFile = "/controlpanel.htm";
 		
@@ -527,13 +528,22 @@ namespace MomentumControl
 			if (rp.status != 200) 
 			{
 				ErrorResponse(ref rp);
+				return;
+			}
+
+			// Outside the web folder ?
+			if (!filePath.StartsWith(Path.GetFullPath(FWebFolder + "\\")))
+			{
+				rp.status = (int)TResponseState.NOT_FOUND;
+				ErrorResponse(ref rp);
+				return;
 			}
 
 			// Directory ?
 			if (Directory.Exists(filePath)) 
 			{
 				// index.htm ?
-				if (File.Exists(filePath + "index.htm")) 
+				if (File.Exists(filePath + "\\index.htm")) 
 					filePath = filePath + "\\index.htm";
 				else 
 				{
@@ -610,6 +620,7 @@ namespace MomentumControl
                     StreamReader str = new StreamReader(filePath, System.Text.Encoding.ASCII);
                     StringBuilder Text = new StringBuilder();
                     Text.Append(str.ReadToEnd());
+                    str.Close();
 
                     Text.Replace("#DI1#", (bool)dIns.GetValue(0) == true ? " checked='checked'" : "");
                     Text.Replace("#DI2#", (bool)dIns.GetValue(1) == true ? " checked='checked'" : "");
@@ -637,8 +648,10 @@ namespace MomentumControl
 			    {
 				    RegistryKey k = Registry.ClassesRoot.OpenSubKey(Path.GetExtension(filePath), false);
 				    String contentType = k != null ? (string)k.GetValue("Content Type") : "";
+				    if (k != null)
+					    k.Close();
 
-				    rp.fs = File.Open(filePath, FileMode.Open);
+				    rp.fs = File.OpenRead(filePath);
 
 				    if (contentType != "")
 					    rp.Headers["Content-type"] = contentType;	

@@ -103,7 +103,7 @@ namespace MomentumControl
             public UInt16 LanoSpeed;
             public UInt16 PosuvSpeed;
             public Int32 Pozice;
-            public Int32 Lano;
+            public double Lano;
         }
         private IoState FIO = new IoState(); // Simulated IO status (All in PLC units)
 
@@ -183,8 +183,8 @@ namespace MomentumControl
             #endregion
 
             #region Initialize Image Resources
-            // If any image fails to load, the remaining ones after it stay null, and the error is
-            // only logged and shown.
+            // If any image fails to load, it and the remaining ones after it are left blank, and
+            // the error is logged and shown.
             try
             {
                 
@@ -211,6 +211,8 @@ namespace MomentumControl
             }
             catch
             {
+                for (int i = 0; i < FImageResources.Length; i++)
+                    if (FImageResources[i] == null) FImageResources[i] = new Bitmap(1, 1);
                 System.IO.File.AppendAllText("AppErrors.log",
                     DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() +
                     " : Load pictures error." + Environment.NewLine);
@@ -265,6 +267,8 @@ namespace MomentumControl
 
         private void btnConnect_Click(object sender, EventArgs e)
         {
+            if (FCommunicationThread != null && FCommunicationThread.IsAlive)
+                return;
             tmRepaint.Enabled = true;
             FCommunicationThread = new System.Threading.Thread(Communicate);
             FCommunicationThread.Start();
@@ -363,11 +367,18 @@ namespace MomentumControl
 
 
                 #region Refresh Data Momentum
-                // A connection is opened and closed on every cycle. FCommunicationError is true
-                // when the refresh fails, and in that case the inputs below are left untouched.
-                FClient.ConnectClient();
-                FCommunicationError = FClient.RefreshMomentum(FDigitalOutputs, FAnalogOutputs, ref FDigitalInputs, ref FAnalogInputs);
-                FClient.DisconnectClient();
+                // A connection is opened and closed on every cycle, closed also when Stop aborts the
+                // thread in between. FCommunicationError is true when the refresh fails, and in
+                // that case the inputs below are left untouched.
+                try
+                {
+                    FClient.ConnectClient();
+                    FCommunicationError = FClient.RefreshMomentum(FDigitalOutputs, FAnalogOutputs, ref FDigitalInputs, ref FAnalogInputs);
+                }
+                finally
+                {
+                    FClient.DisconnectClient();
+                }
                 #endregion
 
 
@@ -417,9 +428,10 @@ namespace MomentumControl
         {
             if (sender is TextBox)
             {
-                // Values above MAX_WORD_VALUE are cut back to it. Text that is not a number makes
-                // Convert throw.
-                if (Convert.ToUInt64(((TextBox)sender).Text) > MAX_WORD_VALUE)
+                // Values above MAX_WORD_VALUE are cut back to it. Text that is not a number is left
+                // as it is.
+                UInt64 value;
+                if (UInt64.TryParse(((TextBox)sender).Text, out value) && value > MAX_WORD_VALUE)
                     ((TextBox)sender).Text = MAX_WORD_VALUE.ToString();
             }
         }
@@ -521,10 +533,10 @@ namespace MomentumControl
                             FIO.PosuvSpeed = MAX_WORD_VALUE;
 
                         FIO.LanoSmer = FNavijeniDoprava;
-                        // The rope is driven along with the trolley, taking the trolley's speed
-                        // above its dead band as the rope's input. With 1289 this gives (1289 -
-                        // 720) / 0.03 + 300 ≈ 19267, which is below the clamp.
-                        FIO.LanoSpeed = (UInt16)Math.Round((FIO.PosuvSpeed - FGeometrie.PosuvNecitlivost) / FGeometrie.LanoPrevod + FGeometrie.LanoNecitlivost);
+                        // The rope is driven along with the trolley at the trolley's speed in mm/s.
+                        // With 1289 this gives (1289 - 720) * 0.0351336 / 0.03 + 300 ≈ 966, the
+                        // same 20 mm/s.
+                        FIO.LanoSpeed = (UInt16)Math.Round((FIO.PosuvSpeed - FGeometrie.PosuvNecitlivost) * FGeometrie.PosuvPrevod / FGeometrie.LanoPrevod + FGeometrie.LanoNecitlivost);
                         if (FIO.LanoSpeed > MAX_WORD_VALUE)
                             FIO.LanoSpeed = MAX_WORD_VALUE;
                     }
@@ -555,7 +567,7 @@ namespace MomentumControl
                             FIO.PosuvSpeed = MAX_WORD_VALUE;
 
                         FIO.LanoSmer = !FNavijeniDoprava;
-                        FIO.LanoSpeed = (UInt16)Math.Round((FIO.PosuvSpeed - FGeometrie.PosuvNecitlivost) / FGeometrie.LanoPrevod + FGeometrie.LanoNecitlivost);
+                        FIO.LanoSpeed = (UInt16)Math.Round((FIO.PosuvSpeed - FGeometrie.PosuvNecitlivost) * FGeometrie.PosuvPrevod / FGeometrie.LanoPrevod + FGeometrie.LanoNecitlivost);
                         if (FIO.LanoSpeed > MAX_WORD_VALUE)
                             FIO.LanoSpeed = MAX_WORD_VALUE;
                     }
@@ -624,9 +636,9 @@ namespace MomentumControl
             if (FIO.PosuvSpeed >= FGeometrie.PosuvNecitlivost)
             {
                 if (FIO.PosuvSmer)
-                    FIO.Lano += (Int32)Math.Round((FIO.PosuvSpeed - FGeometrie.PosuvNecitlivost) * FGeometrie.PosuvPrevod * FCommunicationInterval / 1000);
+                    FIO.Lano += (FIO.PosuvSpeed - FGeometrie.PosuvNecitlivost) * FGeometrie.PosuvPrevod * FCommunicationInterval / 1000;
                 else
-                    FIO.Lano -= (Int32)Math.Round((FIO.PosuvSpeed - FGeometrie.PosuvNecitlivost) * FGeometrie.PosuvPrevod * FCommunicationInterval / 1000);
+                    FIO.Lano -= (FIO.PosuvSpeed - FGeometrie.PosuvNecitlivost) * FGeometrie.PosuvPrevod * FCommunicationInterval / 1000;
             }
 
             // The same dead-band rule applies to the rope, with 300 inc and LanoPrevod. Winding in
@@ -634,9 +646,9 @@ namespace MomentumControl
             if (FIO.LanoSpeed >= FGeometrie.LanoNecitlivost)
             {
                 if (FIO.LanoSmer == FNavijeniDoprava)
-                    FIO.Lano -= (Int32)Math.Round((FIO.LanoSpeed - FGeometrie.LanoNecitlivost) * FGeometrie.LanoPrevod * FCommunicationInterval / 1000);
+                    FIO.Lano -= (FIO.LanoSpeed - FGeometrie.LanoNecitlivost) * FGeometrie.LanoPrevod * FCommunicationInterval / 1000;
                 else
-                    FIO.Lano += (Int32)Math.Round((FIO.LanoSpeed - FGeometrie.LanoNecitlivost) * FGeometrie.LanoPrevod * FCommunicationInterval / 1000);
+                    FIO.Lano += (FIO.LanoSpeed - FGeometrie.LanoNecitlivost) * FGeometrie.LanoPrevod * FCommunicationInterval / 1000;
             }
 
             // An active magnet sensor forces the rope length to 0. The clamps below then hold Lano
