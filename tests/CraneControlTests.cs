@@ -57,6 +57,10 @@ namespace Tests
             var indicator = Control<PictureBox>("pbCommunication");
             form.Show();
             Control<Button>("btnConnect").PerformClick();
+            Thread loop = Loop;
+            // A second Start while the loop runs starts no second loop.
+            Control<Button>("btnConnect").PerformClick();
+            Assert.Same(loop, Loop);
             Assert.True(Gui.Pump(() => indicator.Image == Resource(CommGreen)));
 
             Gui.Press(Control<PictureBox>("pbVpravo"));

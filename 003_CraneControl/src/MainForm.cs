@@ -202,8 +202,8 @@ namespace CraneControl
                     File.AppendAllText("AppErrors.log", DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + " : Directory web not found." + System.Environment.NewLine);
                     MessageBox.Show("Nenalezen adresář Web s webovým rozhraním.");
                 }
-                // A missing image file is only logged and reported. Any image left null is then
-                // drawn by the paint handler.
+                // A missing image file is logged and reported. It and the images after it are left
+                // blank, and the paint handler draws them so.
                 try
                 {
                     
@@ -226,6 +226,8 @@ namespace CraneControl
                 }
                 catch
                 {
+                    for (int i = 0; i < FImageResources.Length; i++)
+                        if (FImageResources[i] == null) FImageResources[i] = new Bitmap(1, 1);
                     File.AppendAllText("AppErrors.log", DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + " : Load pictures error." + System.Environment.NewLine);
                     MessageBox.Show("Chyba načítání zdrojů.");
                 }
@@ -264,10 +266,12 @@ namespace CraneControl
 
             /// <summary>
             /// The timer and the loop thread start before the client connects, so the first cycles
-            /// may report communication errors.
+            /// may report communication errors. A press while the loop runs does nothing.
             /// </summary>
             private void btnConnect_Click(object sender, EventArgs e)
             {
+                if (FCommunicationThread != null && FCommunicationThread.IsAlive)
+                    return;
                 tmRepaint.Enabled = true;        
                 FCommunicationThread = new Thread(this.Communicate);
                 FCommunicationThread.Start();
