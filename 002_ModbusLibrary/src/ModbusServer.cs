@@ -47,7 +47,7 @@ namespace ModbusLibrary
             ErrorEventArgs ev=(ErrorEventArgs) e;
             // Code 100 means the handle is zero. It reaches subscribers only when
             // EventInvalidCreation is true; other codes always reach them.
-            if ((FErrorEventInvalid) || (ev.ErrorCode != 100))
+            if ((FErrorEventInvalid) || (ev.ErrorCode != (ushort)Modbus.Chyby.EL_INVALID_CREATION))
             {
                 EventHandler handler = OnError;
                 if (handler != null) handler(this, e);
@@ -211,7 +211,7 @@ namespace ModbusLibrary
                     DllEstablishServer(FHandle);
                     error = Modbus.LastServerError(FHandle);
                 }
-                else DoOnError(new ErrorEventArgs(100, "Server is not created properly."));
+                else DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Server is not created properly."));
             }
             catch (Exception ex)
             {
@@ -239,7 +239,7 @@ namespace ModbusLibrary
                     DllShutdownServer(FHandle);
                     error = Modbus.LastServerError(FHandle);
                 }
-                else DoOnError(new ErrorEventArgs(100, "Server is not created properly."));
+                else DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Server is not created properly."));
             }
             catch (Exception ex)
             {
@@ -266,7 +266,7 @@ namespace ModbusLibrary
                     // instead of destroying the handle twice.
                     FHandle = IntPtr.Zero;
                 }
-                else DoOnError(new ErrorEventArgs(100, "Server is not created properly."));
+                else DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Server is not created properly."));
             }
             catch (Exception ex)
             {
@@ -348,7 +348,7 @@ namespace ModbusLibrary
                     // values even when an error is then reported.
                     error = Modbus.LastServerError(FHandle);
                 }
-                else DoOnError(new ErrorEventArgs(100, "Server is not created properly."));
+                else DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Server is not created properly."));
             }
             catch (Exception ex)
             {

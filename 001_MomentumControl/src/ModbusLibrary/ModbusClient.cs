@@ -196,7 +196,7 @@ namespace ModbusLibrary
                 if (FHandle != IntPtr.Zero)
                 { DllDisconnectClient(FHandle); errornumber = Modbus.LastClientError(FHandle); }
                 else
-                { DoOnError(new ErrorEventArgs(100, "Client is not created properly.")); }
+                { DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Client is not created properly.")); }
             }
             catch (Exception e)
             { DoOnError(new ErrorEventArgs(0, e.Message)); }
@@ -216,7 +216,7 @@ namespace ModbusLibrary
                 if (FHandle != IntPtr.Zero)
                 { DllConnectClient(FHandle); errornumber = Modbus.LastClientError(FHandle); }
                 else
-                { DoOnError(new ErrorEventArgs(100, "Client is not created properly.")); }
+                { DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Client is not created properly.")); }
             }
             catch (Exception e)
             { DoOnError(new ErrorEventArgs(0, e.Message)); }
@@ -241,7 +241,7 @@ namespace ModbusLibrary
                 }
                 else
                 {
-                    DoOnError(new ErrorEventArgs(100, "Client is not created properly."));
+                    DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Client is not created properly."));
                 }
             }
             catch (Exception e)
@@ -266,7 +266,7 @@ namespace ModbusLibrary
                     errornumber = Modbus.LastClientError(FHandle);
                 }
                 else
-                { DoOnError(new ErrorEventArgs(100, "Client is not created properly.")); }
+                { DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Client is not created properly.")); }
             }
             catch (Exception e)
             { DoOnError(new ErrorEventArgs(0, e.Message)); }
@@ -298,7 +298,7 @@ namespace ModbusLibrary
                     errornumber = Modbus.LastClientError(FHandle);
                 }
                 else
-                { DoOnError(new ErrorEventArgs(100, "Client is not created properly.")); }
+                { DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Client is not created properly.")); }
             }
             catch (Exception e)
             { DoOnError(new ErrorEventArgs(0, e.Message)); }
@@ -320,7 +320,7 @@ namespace ModbusLibrary
                     errornumber = Modbus.LastClientError(FHandle);
                 }
                 else
-                { DoOnError(new ErrorEventArgs(100, "Client is not created properly.")); }
+                { DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Client is not created properly.")); }
             }
             catch (Exception e)
             { DoOnError(new ErrorEventArgs(0, e.Message)); }
@@ -350,7 +350,7 @@ namespace ModbusLibrary
                     errornumber = Modbus.LastClientError(FHandle);
                 }
                 else
-                { DoOnError(new ErrorEventArgs(100, "Client is not created properly.")); }
+                { DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Client is not created properly.")); }
             }
             catch (Exception e)
             { DoOnError(new ErrorEventArgs(0, e.Message)); }
@@ -387,7 +387,7 @@ namespace ModbusLibrary
                     errornumber = Modbus.LastClientError(FHandle);
                 }
                 else
-                { DoOnError(new ErrorEventArgs(100, "Client is not created properly.")); }
+                { DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Client is not created properly.")); }
             }
             catch (Exception e)
             { DoOnError(new ErrorEventArgs(0, e.Message)); }
@@ -423,7 +423,7 @@ namespace ModbusLibrary
                     errornumber = Modbus.LastClientError(FHandle);
                 }
                 else
-                { DoOnError(new ErrorEventArgs(100, "Client is not created properly.")); }
+                { DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Client is not created properly.")); }
             }
             catch (Exception e)
             { DoOnError(new ErrorEventArgs(0, e.Message)); }
@@ -456,7 +456,7 @@ namespace ModbusLibrary
                     errornumber = Modbus.LastClientError(FHandle);
                 }
                 else
-                { DoOnError(new ErrorEventArgs(100, "Client is not created properly.")); }
+                { DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Client is not created properly.")); }
             }
             catch (Exception e)
             { DoOnError(new ErrorEventArgs(0, e.Message)); }
@@ -489,7 +489,7 @@ namespace ModbusLibrary
                     errornumber = Modbus.LastClientError(FHandle);
                 }
                 else
-                { DoOnError(new ErrorEventArgs(100, "Client is not created properly.")); }
+                { DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Client is not created properly.")); }
             }
             catch (Exception e)
             { DoOnError(new ErrorEventArgs(0, e.Message)); }
@@ -514,7 +514,7 @@ namespace ModbusLibrary
                     errornumber = Modbus.LastClientError(FHandle);
                 }
                 else
-                { DoOnError(new ErrorEventArgs(100, "Client is not created properly.")); }
+                { DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Client is not created properly.")); }
             }
             catch (Exception e)
             { DoOnError(new ErrorEventArgs(0, e.Message)); }
@@ -539,7 +539,7 @@ namespace ModbusLibrary
                     errornumber = Modbus.LastClientError(FHandle);
                 }
                 else
-                { DoOnError(new ErrorEventArgs(100, "Client is not created properly.")); }
+                { DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Client is not created properly.")); }
             }
             catch (Exception e)
             { DoOnError(new ErrorEventArgs(0, e.Message)); }

@@ -161,7 +161,7 @@ namespace ModbusLibrary
                 if (FHandle != IntPtr.Zero)
                 { DllEstablishServer(FHandle); errornumber = Modbus.LastServerError(FHandle); }
                 else
-                { DoOnError(new ErrorEventArgs(100, "Server is not created properly.")); }
+                { DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Server is not created properly.")); }
             }
             catch (Exception e)
             { DoOnError(new ErrorEventArgs(0, e.Message)); }
@@ -181,7 +181,7 @@ namespace ModbusLibrary
                 if (FHandle != IntPtr.Zero)
                 { DllShutdownServer(FHandle); errornumber = Modbus.LastServerError(FHandle); }
                 else
-                { DoOnError(new ErrorEventArgs(100, "Server is not created properly.")); }
+                { DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Server is not created properly.")); }
             }
             catch (Exception e)
             { DoOnError(new ErrorEventArgs(0, e.Message)); }
@@ -206,7 +206,7 @@ namespace ModbusLibrary
                 }
                 else
                 {
-                    DoOnError(new ErrorEventArgs(100, "Server is not created properly."));
+                    DoOnError(new ErrorEventArgs((ushort)Modbus.Chyby.EL_INVALID_CREATION, "Server is not created properly."));
                 }
             }
             catch (Exception e)
