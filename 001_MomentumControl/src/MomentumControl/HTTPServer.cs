@@ -457,9 +457,9 @@ namespace MomentumControl
 				// Prepare response
 				response.version = "HTTP/1.1";
 				if (parseState != TParseState.OK)
-					response.status = 400;
+					response.status = (int)TResponseState.BAD_REQUEST;
 				else
-					response.status = 200;
+					response.status = (int)TResponseState.OK;
 
 				response.Headers = new Hashtable();
 				response.Headers.Add("Server", FServerName);
@@ -525,7 +525,7 @@ namespace MomentumControl
 			String controlPanelFile = "/controlpanel.htm";
 		
 			// Error
-			if (rp.status != 200) 
+			if (rp.status != (int)TResponseState.OK) 
 			{
 				ErrorResponse(ref rp);
 				return;
@@ -631,12 +631,12 @@ namespace MomentumControl
                     Text.Replace("#DI7#", (bool)dIns.GetValue(6) == true ? " checked='checked'" : "");
                     Text.Replace("#DI8#", (bool)dIns.GetValue(7) == true ? " checked='checked'" : "");
 
-                    Text.Replace("#AI1#", ((ushort)aIns.GetValue(0)).ToString());
-                    Text.Replace("#AI2#", ((ushort)aIns.GetValue(1)).ToString());
-                    Text.Replace("#AI3#", ((ushort)aIns.GetValue(2)).ToString());
-                    Text.Replace("#AI4#", ((ushort)aIns.GetValue(3)).ToString());
-                    Text.Replace("#AI5#", ((ushort)aIns.GetValue(4)).ToString());
-                    Text.Replace("#AI6#", ((ushort)aIns.GetValue(5)).ToString());
+                    Text.Replace("#AI1#", aIns.GetValue(0).ToString());
+                    Text.Replace("#AI2#", aIns.GetValue(1).ToString());
+                    Text.Replace("#AI3#", aIns.GetValue(2).ToString());
+                    Text.Replace("#AI4#", aIns.GetValue(3).ToString());
+                    Text.Replace("#AI5#", aIns.GetValue(4).ToString());
+                    Text.Replace("#AI6#", aIns.GetValue(5).ToString());
 
                     rp.BodyData = System.Text.Encoding.UTF8.GetBytes(Text.ToString());
             
