@@ -290,7 +290,7 @@ namespace CraneControl
                 FCommunicationError = true;
                 FLastCommunicationError = true;
                 FClient.DisconnectClient();  
-                pbCommunication.Image = (Image)FImageResources[(int)FImageResource.CommRed];
+                pbCommunication.Image = FImageResources[(int)FImageResource.CommRed];
             }
 
             private void ErrorEvent(object sender, EventArgs e) 
@@ -316,11 +316,11 @@ namespace CraneControl
                 {
                     if (FCommunicationError)
                     {
-                        pbCommunication.Image = (Image)FImageResources[(int)FImageResource.CommRed];
+                        pbCommunication.Image = FImageResources[(int)FImageResource.CommRed];
                     }
                     else
                     {
-                        pbCommunication.Image = (Image)FImageResources[(int)FImageResource.CommGreen];
+                        pbCommunication.Image = FImageResources[(int)FImageResource.CommGreen];
                     }
                     FLastCommunicationError = FCommunicationError;
                 }
@@ -343,10 +343,10 @@ namespace CraneControl
 
                 // Output order on the bus: 0 magnet, 1 travel direction, 2 rope direction, 3 rope
                 // enable. Both this loop and the reads below depend on this mapping.
-                FDigitalOutputs.SetValue(Io.Magnet,(int)0);
-                FDigitalOutputs.SetValue(Io.PosuvSmer,(int)1);
-                FDigitalOutputs.SetValue(Io.LanoSmer,(int)2);
-                FDigitalOutputs.SetValue(Io.LanoActive,(int)3);
+                FDigitalOutputs.SetValue(Io.Magnet,0);
+                FDigitalOutputs.SetValue(Io.PosuvSmer,1);
+                FDigitalOutputs.SetValue(Io.LanoSmer,2);
+                FDigitalOutputs.SetValue(Io.LanoActive,3);
                 // End-of-travel guard. At position 0 with a travel speed above the deadband and
                 // PosuvSmer true, both drives are stopped. The far end at SvetlostPosuvu is
                 // checked the same way with PosuvSmer false.
@@ -376,14 +376,14 @@ namespace CraneControl
                 FCommunicationError = FClient.RefreshMomentum(FDigitalOutputs,FAnalogOutputs,ref FDigitalInputs,ref FAnalogInputs);
                 if (!FCommunicationError)
                 {
-                    Io.MagnetCidlo = (bool)FDigitalInputs.GetValue((int)0);
-                    Io.Cidlo1 = (bool)FDigitalInputs.GetValue((int)1);
-                    Io.Cidlo2 = (bool)FDigitalInputs.GetValue((int)2);
-                    Io.Cidlo3 = (bool)FDigitalInputs.GetValue((int)3);
-                    Io.Cidlo4 = (bool)FDigitalInputs.GetValue((int)4);
-                    Io.Cidlo5 = (bool)FDigitalInputs.GetValue((int)5);
-                    Io.KoleckoSensor = (bool)FDigitalInputs.GetValue((int)6);
-                    CountIO((ushort)FAnalogInputs.GetValue((int)0));
+                    Io.MagnetCidlo = (bool)FDigitalInputs.GetValue(0);
+                    Io.Cidlo1 = (bool)FDigitalInputs.GetValue(1);
+                    Io.Cidlo2 = (bool)FDigitalInputs.GetValue(2);
+                    Io.Cidlo3 = (bool)FDigitalInputs.GetValue(3);
+                    Io.Cidlo4 = (bool)FDigitalInputs.GetValue(4);
+                    Io.Cidlo5 = (bool)FDigitalInputs.GetValue(5);
+                    Io.KoleckoSensor = (bool)FDigitalInputs.GetValue(6);
+                    CountIO((ushort)FAnalogInputs.GetValue(0));
                 }
                 // Busy-waits until at least 10 ms have passed since the cycle started. This sets a
                 // minimum cycle period and gives CountIO a nonzero interval on the next cycle.
@@ -424,14 +424,14 @@ namespace CraneControl
             {
                 if (FDownedButton)
                 {
-                    pbNahoru.Image = (Image)FImageResources[(int)FImageResource.Nahoru];
+                    pbNahoru.Image = FImageResources[(int)FImageResource.Nahoru];
                     FDownedButton = false;
                     Io.LanoSpeed = 0;
                     if (Io.LanoActive) Io.LanoActive = false;
                 }
                 else
                 {
-                    pbNahoru.Image = (Image)FImageResources[(int)FImageResource.Nahoru_down];
+                    pbNahoru.Image = FImageResources[(int)FImageResource.Nahoru_down];
                     FDownedButton = true;
                     SetLanoRychlost(DEFAULT_LANO_SPEED, true);
                 }
@@ -440,14 +440,14 @@ namespace CraneControl
             {
                 if (FDownedButton)
                 {
-                    pbDolu.Image = (Image)FImageResources[(int)FImageResource.Dolu];
+                    pbDolu.Image = FImageResources[(int)FImageResource.Dolu];
                     FDownedButton = false;
                     Io.LanoSpeed = 0;
                     if (Io.LanoActive) Io.LanoActive = false;
                 }
                 else
                 {
-                    pbDolu.Image = (Image)FImageResources[(int)FImageResource.Dolu_down];
+                    pbDolu.Image = FImageResources[(int)FImageResource.Dolu_down];
                     FDownedButton = true;
                     SetLanoRychlost(DEFAULT_LANO_SPEED, false);
                         
@@ -457,7 +457,7 @@ namespace CraneControl
             {
                 if (FDownedButton)
                 {
-                    pbVpravo.Image = (Image)FImageResources[(int)FImageResource.Vpravo];
+                    pbVpravo.Image = FImageResources[(int)FImageResource.Vpravo];
                     FDownedButton = false;
                     Io.PosuvSpeed = 0;
                     Io.LanoSpeed = 0;
@@ -465,7 +465,7 @@ namespace CraneControl
                 }
                 else
                 {
-                    pbVpravo.Image = (Image)FImageResources[(int)FImageResource.Vpravo_down];
+                    pbVpravo.Image = FImageResources[(int)FImageResource.Vpravo_down];
                     FDownedButton = true;
                     SetPosuvRychlost(DEFAULT_POSUV_SPEED,false);
                     // The rope is driven along with the travel, with its direction chosen from
@@ -477,7 +477,7 @@ namespace CraneControl
             {
                 if (FDownedButton)
                 {
-                    pbVlevo.Image = (Image)FImageResources[(int)FImageResource.Vlevo];
+                    pbVlevo.Image = FImageResources[(int)FImageResource.Vlevo];
                     FDownedButton = false;
                     Io.PosuvSpeed = 0;
                     Io.LanoSpeed = 0;
@@ -485,7 +485,7 @@ namespace CraneControl
                 }
                 else
                 {
-                    pbVlevo.Image = (Image)FImageResources[(int)FImageResource.Vlevo_down];
+                    pbVlevo.Image = FImageResources[(int)FImageResource.Vlevo_down];
                     FDownedButton = true;
                     SetPosuvRychlost(DEFAULT_POSUV_SPEED,true);
                     SetLanoRychlostSynchro();
@@ -514,11 +514,11 @@ namespace CraneControl
                 }
                 if (Io.Magnet)
                 {
-                    pbStred.Image = (Image)FImageResources[(int)FImageResource.Stred_on];
+                    pbStred.Image = FImageResources[(int)FImageResource.Stred_on];
                 }
                 else
                 {
-                    pbStred.Image = (Image)FImageResources[(int)FImageResource.Stred];
+                    pbStred.Image = FImageResources[(int)FImageResource.Stred];
                 }
             }
             
@@ -530,7 +530,7 @@ namespace CraneControl
         /// </summary>
         private void CountIO(ushort PoziceSensorValue)
         {
-            Io.Pozice = (int)Math.Round(((int)PoziceSensorValue - FGeometrie.PoziceLeftBorder) * (FGeometrie.PozicePrevod));
+            Io.Pozice = (int)Math.Round((PoziceSensorValue - FGeometrie.PoziceLeftBorder) * (FGeometrie.PozicePrevod));
             if (Io.Pozice < 0) Io.Pozice = 0;
             if (Io.Pozice > FGeometrie.SvetlostPosuvu) Io.Pozice = FGeometrie.SvetlostPosuvu;
             if ((Io.PosuvSpeed >= FGeometrie.PosuvNecitlivost))
@@ -591,7 +591,7 @@ namespace CraneControl
                 g.FillEllipse(Brushes.Yellow, new Rectangle((int)Math.Round(0.653 * pbModel.Width),(int)Math.Round(0.156 * pbModel.Height), Size, Size));
             }
 
-            g.DrawImage((Image)FImageResources[(int)FImageResource.Kocka], new Rectangle((int)Math.Round(Pozice*pbModel.Width), (int)Math.Round(0.04*pbModel.Height), (int)Math.Round(0.12 * pbModel.Width), (int)Math.Round(0.3 * pbModel.Height)));
+            g.DrawImage(FImageResources[(int)FImageResource.Kocka], new Rectangle((int)Math.Round(Pozice*pbModel.Width), (int)Math.Round(0.04*pbModel.Height), (int)Math.Round(0.12 * pbModel.Width), (int)Math.Round(0.3 * pbModel.Height)));
             if(Io.MagnetCidlo)
             {
                 g.FillEllipse(Brushes.Yellow, new Rectangle((int)Math.Round((0.19 + (Pozice-0.158)) * pbModel.Width), (int)Math.Round(0.218 * pbModel.Height), Size, Size));
@@ -600,9 +600,9 @@ namespace CraneControl
             {
                 g.FillEllipse(Brushes.Yellow, new Rectangle((int)Math.Round((0.258+(Pozice-0.158)) * pbModel.Width), (int)Math.Round(0.057 * pbModel.Height), Size, Size));
             }
-            g.DrawImage((Image)FImageResources[(int)FImageResource.Magnet], new Rectangle((int)Math.Round((0.22 + 1*(Pozice-0.158)) * pbModel.Width), (int)Math.Round(Lano*pbModel.Height), (int)Math.Round(0.04*pbModel.Width), (int)Math.Round(0.12*pbModel.Height)));
+            g.DrawImage(FImageResources[(int)FImageResource.Magnet], new Rectangle((int)Math.Round((0.22 + 1*(Pozice-0.158)) * pbModel.Width), (int)Math.Round(Lano*pbModel.Height), (int)Math.Round(0.04*pbModel.Width), (int)Math.Round(0.12*pbModel.Height)));
             
-            g.DrawImage((Image)FImageResources[(int)FImageResource.Lano], new Rectangle((int)Math.Round((0.237 + (0.9973474801061007 * (Pozice-0.158))) * pbModel.Width), (int)Math.Round(0.33 * pbModel.Height), (int)Math.Round(0.0027 * pbModel.Width), (int)Math.Round((Lano - 0.32) * pbModel.Height)));
+            g.DrawImage(FImageResources[(int)FImageResource.Lano], new Rectangle((int)Math.Round((0.237 + (0.9973474801061007 * (Pozice-0.158))) * pbModel.Width), (int)Math.Round(0.33 * pbModel.Height), (int)Math.Round(0.0027 * pbModel.Width), (int)Math.Round((Lano - 0.32) * pbModel.Height)));
             
         }
 

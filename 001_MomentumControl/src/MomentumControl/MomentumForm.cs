@@ -408,7 +408,7 @@ namespace MomentumControl
                     // Elapsed milliseconds since FCounterStart, found as 1000 * ticks / frequency.
                     // For example, 30000 ticks at 3,000,000 ticks per second gives 10 ms. The
                     // result is cast to UInt16, so the range is 0 to 65535 ms.
-                    FCommunicationInterval = (UInt16)Math.Round(((double)(1000 * (FCounterStop - FCounterStart))) / ((double)FCounterFrequency));
+                    FCommunicationInterval = (UInt16)Math.Round(((double)(1000 * (FCounterStop - FCounterStart))) / FCounterFrequency);
                 }
                 while (FCommunicationInterval < 10);
 
@@ -669,7 +669,7 @@ namespace MomentumControl
             // at full span. Rope end y goes from 0.32 to 0.75 of the height. Every other placement
             // is offset from these, so the drawing scales with pbModel.
             double x_posuv = 0.158 + (double)FIO.Pozice / FGeometrie.SvetlostPosuvu * 0.377;
-            double y_lano = 0.32 + (double)FIO.Lano / FGeometrie.SvetlostLana * 0.43;
+            double y_lano = 0.32 + FIO.Lano / FGeometrie.SvetlostLana * 0.43;
 
             if (FIO.Cidlo1) g.FillEllipse(Brushes.Yellow, new Rectangle((int)Math.Round(0.22 * pbModel.Width), (int)Math.Round(0.157 * pbModel.Height), size, size));
             if (FIO.Cidlo2) g.FillEllipse(Brushes.Yellow, new Rectangle((int)Math.Round(0.338 * pbModel.Width), (int)Math.Round(0.155 * pbModel.Height), size, size));
