@@ -1,5 +1,5 @@
 /*
- * Stand-in for the native ModbusLibrary.dll that ModbusClient.cs, ModbusServer.cs and Class1.cs
+ * Stand-in for the native ModbusLibrary.dll that ModbusClient.cs, ModbusServer.cs and Modbus.cs
  * import. It exports the entry points they declare and hands the Modbus TCP work on to Debian's
  * libmodbus. Error codes are those of Modbus.Chyby; coil and register numbers are 1-based.
  */
